@@ -81,7 +81,7 @@ namespace WelvaRa
                 {
                     // This callback is set before Connect so it also governs the TLS handshake. It
                     // accepts only certificates with no policy errors, so any chain or name
-                    // mismatch surfaces as the TLS AuthenticationException caught below.
+                    // mismatch surfaces as the SslHandshakeException caught below.
                     client.ServerCertificateValidationCallback = (s, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None;
                     // Exit codes for connection failures: 180101 for SMTP, socket and TLS errors,
                     // and 180102 for I/O errors.
@@ -116,7 +116,7 @@ namespace WelvaRa
                     }
                     Environment.Exit(180101);
                 }
-                catch (System.Security.Authentication.AuthenticationException ex)
+                catch (SslHandshakeException ex)
                 {
                     using (StreamWriter lLogWritter = File.AppendText(args[1] + @"\SECUDOC.LOG"))
                     {
@@ -186,7 +186,7 @@ namespace WelvaRa
                 if (client.Capabilities.HasFlag(SmtpCapabilities.BinaryMime))
                     Console.WriteLine("The SMTP server supports Content-Transfer-Encoding: binary");
 
-                if (client.Capabilities.HasFlag(SmtpCapabilities.Utf8))
+                if (client.Capabilities.HasFlag(SmtpCapabilities.UTF8))
                     Console.WriteLine("The SMTP server supports UTF-8 in message headers.");
 
                 try
