@@ -55,10 +55,11 @@ namespace WelvaRa
             message.Subject = args[4];
             builder.TextBody = args[5];
 
-            String[] lParametroAdjuntos = args[6].ToString().Split(',');
+            String[] lParametroAdjuntos = args[6].ToString().Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 
-            // Names are split on ',' without trimming. Only a missing file is mapped to exit code
-            // 180105, and Exit stops the loop, so later attachments are never tried.
+            // Names are split on ',' without trimming; empty names are skipped, so an empty args[6]
+            // sends no attachment. Only a missing file or folder is mapped to exit code 180105, and
+            // Exit stops the loop, so later attachments are never tried.
             foreach (String lAdjunto in lParametroAdjuntos)
             {
                 try
@@ -69,6 +70,10 @@ namespace WelvaRa
                 {                    
                     Environment.Exit(180105);
                 }                    
+                catch (System.IO.DirectoryNotFoundException)
+                {
+                    Environment.Exit(180105);
+                }
             }
 
             message.Body = builder.ToMessageBody();            
@@ -164,6 +169,7 @@ namespace WelvaRa
                         // The SmtpErrorCode value is logged as its underlying integer.
                         Log((int)ex.ErrorCode, ex.Message, lLogWritter);
                     }                    
+                    Environment.Exit(180104);
                 }
                 catch (SmtpProtocolException ex)
                 {
@@ -172,6 +178,7 @@ namespace WelvaRa
                     {
                         Log(0, ex.Message, lLogWritter);
                     }                    
+                    Environment.Exit(180104);
                 }                
 
                 if (client.Capabilities.HasFlag(SmtpCapabilities.Size))
@@ -216,6 +223,7 @@ namespace WelvaRa
                     {
                         Log((int)ex.ErrorCode, ex.Message, lLogWritter);
                     }                    
+                    Environment.Exit(180103);
                 }
                 catch (SmtpProtocolException ex)
                 {
@@ -223,13 +231,14 @@ namespace WelvaRa
                     {
                         Log(0, ex.Message, lLogWritter);
                     }                    
+                    Environment.Exit(180103);
                 }                
 
                 client.Disconnect(true);
             }
 
-            // Send and login failures reach only the console and log. The process returns 0
-            // whenever Exit was not called.
+            // Send and login failures exit with 180103 and 180104 above, so the process returns 0
+            // only when the message was sent.
             int lExitCode = 0;
             return lExitCode;
         }       

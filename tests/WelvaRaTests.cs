@@ -122,13 +122,23 @@ namespace WelvaRa.Tests
         }
 
         [Fact]
-        public void MissingAttachmentExits180105AndSendsNothing()
+        public void EmptyAttachmentListSendsMessageWithoutAttachments()
         {
             var lBefore = Mails();
 
-            var (lExitCode, _) = Run("nota.txt,falta.txt");
+            var (lExitCode, _) = Run("");
 
-            Assert.Equal(180105 & 0xFF, lExitCode);
+            Assert.Equal(0, lExitCode);
+            Assert.Empty(MimeMessage.Load(Assert.Single(Mails().Except(lBefore))).Attachments);
+        }
+
+        [Fact]
+        public void MissingAttachmentFileOrFolderExits180105AndSendsNothing()
+        {
+            var lBefore = Mails();
+
+            Assert.Equal(180105 & 0xFF, Run("nota.txt,falta.txt").Item1);
+            Assert.Equal(180105 & 0xFF, Run("nota.txt,falta/nota.txt").Item1);
             Assert.Equal(lBefore, Mails());
         }
 
@@ -177,14 +187,14 @@ namespace WelvaRa.Tests
         }
 
         [Fact]
-        public void MessageOverSizeLimitLogsEntryAndExits0()
+        public void MessageOverSizeLimitLogsEntryAndExits180103()
         {
             File.WriteAllBytes(Path.Combine(mWork, "grande.bin"), RandomNumberGenerator.GetBytes(150000));
             var lBefore = Mails();
 
             var (lExitCode, lOutput) = Run("grande.bin");
 
-            Assert.Equal(0, lExitCode);
+            Assert.Equal(180103 & 0xFF, lExitCode);
             Assert.Contains("Error sending message", lOutput);
             Assert.Contains("Código de erorr", Log());
             Assert.Equal(lBefore, Mails());
