@@ -45,7 +45,7 @@ namespace WelvaRa
             // args[7] serves as both display name and address, and it is reused as the login name.
             message.From.Add(new MailboxAddress(args[7], args[7]));
 
-            String[] lParametroDestinarios = args[3].ToString().Split(',');
+            String[] lParametroDestinarios = args[3].Split(',');
 
             foreach (string correoElectronico in lParametroDestinarios)
             {
@@ -55,7 +55,7 @@ namespace WelvaRa
             message.Subject = args[4];
             builder.TextBody = args[5];
 
-            String[] lParametroAdjuntos = args[6].ToString().Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+            String[] lParametroAdjuntos = args[6].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 
             // Names are split on ',' without trimming; empty names are skipped, so an empty args[6]
             // sends no attachment. Only a missing file or folder is mapped to exit code 180105, and
