@@ -239,8 +239,7 @@ namespace WelvaRa
 
             // Send and login failures exit with 180103 and 180104 above, so the process returns 0
             // only when the message was sent.
-            int lExitCode = 0;
-            return lExitCode;
+            return 0;
         }       
 
         /// <summary>
